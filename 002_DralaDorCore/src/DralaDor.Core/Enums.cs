@@ -1,0 +1,14 @@
+namespace DralaDor.Core.Models;
+
+public enum Region
+{
+    China,
+    Overseas,
+}
+
+public enum RepeatMode
+{
+    Off,
+    All,
+    One,
+}
