@@ -138,6 +138,28 @@ public sealed class Device
 public sealed class DeviceList { public List<Device> Items { get; set; } = new(); }
 
 public sealed record FavoriteChange(string TrackId, DateTimeOffset UpdatedAt, bool Deleted);
+public sealed record HistoryChange(string Id, string TrackId, DateTimeOffset PlayedAt, long? PositionMs, long? DurationMs,
+    DateTimeOffset UpdatedAt, bool Deleted, string Platform);
+public sealed record ResumeState(string TrackId, long PositionMs, List<string>? Queue, string DeviceId, DateTimeOffset UpdatedAt, bool Deleted);
+
+/// <summary>One page of sync changes; NextCursor continues after its last item.</summary>
+public sealed class Page<T>
+{
+    public List<T> Items { get; set; } = new();
+    public string? NextCursor { get; set; }
+    public bool HasMore { get; set; }
+}
+
+/// <summary>The server's answer to a push; the pushed changes count as synced once it arrives.</summary>
+public sealed class BatchResult { }
+
+/// <summary>An error answer of the account service: {"error":{"code","message","request_id"}}.</summary>
+public sealed class ApiException(int status, string code, string message, string? requestId) : Exception(message)
+{
+    public int Status => status;
+    public string Code => code;
+    public string? RequestId => requestId;
+}
 
 public sealed class AccountClient
 {

@@ -72,7 +72,7 @@ public sealed class PlayQueue
         if (_pos + 1 < _order.Count) _pos++;
         else
         {
-            if (Repeat == RepeatMode.None) return null;
+            if (Repeat == RepeatMode.Off) return null;
             if (_shuffle) Rebuild(-1);                                // 随机队列按轮重新洗牌
             _pos = 0;
         }
@@ -80,7 +80,7 @@ public sealed class PlayQueue
     }
 
     /// <summary>下一首是否可用（灰显判定）：队列非空且有位置，并且当前不是末尾或 Repeat≠None（与 <see cref="MoveNext"/> 对称）。</summary>
-    public bool CanMoveNext => _items.Count > 0 && _pos >= 0 && (_pos + 1 < _order.Count || Repeat != RepeatMode.None);
+    public bool CanMoveNext => _items.Count > 0 && _pos >= 0 && (_pos + 1 < _order.Count || Repeat != RepeatMode.Off);
 
     /// <summary>上一首是否可用（灰显判定）：队列非空且有位置即可用。</summary>
     public bool CanMovePrevious => _items.Count > 0 && _pos >= 0;
@@ -90,7 +90,7 @@ public sealed class PlayQueue
     {
         if (_items.Count == 0) return null;
         if (_pos - 1 >= 0) _pos--;
-        else _pos = Repeat == RepeatMode.None ? 0 : _order.Count - 1;
+        else _pos = Repeat == RepeatMode.Off ? 0 : _order.Count - 1;
         return Current;
     }
 
@@ -100,7 +100,7 @@ public sealed class PlayQueue
         if (_items.Count == 0 || _pos < 0) return null;
         if (Repeat == RepeatMode.One) return Current;                 // 单曲循环：预缓存仍是当前这首
         if (_pos + 1 < _order.Count) return _items[_order[_pos + 1]];
-        if (Repeat != RepeatMode.None && !_shuffle) return _items[_order[0]]; // 随机下一轮顺序未知，返回 null 不预拉
+        if (Repeat != RepeatMode.Off && !_shuffle) return _items[_order[0]]; // 随机下一轮顺序未知，返回 null 不预拉
         return null;
     }
 }

@@ -4,6 +4,13 @@ using System.Text;
 
 namespace DralaDor.Api.Ceo;
 
+/// <summary>令牌落盘前的加解密。</summary>
+public interface ISecretProtector
+{
+    byte[] Protect(byte[] plain);
+    byte[] Unprotect(byte[] cipher);
+}
+
 /// <summary>
 /// Windows 用的令牌加密：DPAPI
 /// ——绑定当前 Windows 用户，不需要用户设置或记住密钥口令。

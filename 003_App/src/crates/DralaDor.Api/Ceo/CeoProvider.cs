@@ -1,10 +1,16 @@
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;
-using DralaDor.Core.Interfaces;
 using DralaDor.Core.Models;
 
 namespace DralaDor.Api.Ceo;
+
+/// <summary>CEO 服务器线路：cn 中国大陆，gl 海外。</summary>
+public enum CeoServer
+{
+    Cn,
+    Gl,
+}
 
 /// <summary>CEO 两端点选择。</summary>
 public static class CeoServers
