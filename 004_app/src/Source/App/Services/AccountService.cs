@@ -150,7 +150,7 @@ public sealed partial class AccountService : ObservableObject, DralaDor.Core.ISy
 
     public async Task SignOutAsync()
     {
-        await _api.LogoutAsync(allDevices: false);
+        await _api.LogoutAsync(allSessions: false);
         ApplySignedOut();
     }
 

@@ -135,6 +135,13 @@ public sealed class LibraryStore : Api.Account.ILocalSyncStore
              "  added_at=CASE WHEN $d=0 THEN $t ELSE added_at END",
              ("$id", s.Id), ("$j", JsonSerializer.Serialize(s)), ("$t", Now()), ("$d", fav ? 0 : 1));
 
+    /// <summary>Set or clear a favorite by id at a given time (same row as SetFavorite, marked dirty for sync).</summary>
+    public void LocalFavorite(string id, bool fav, DateTimeOffset at) =>
+        Exec("INSERT INTO favorites(song_id,song_json,added_at,updated_at,deleted,dirty) VALUES($id,$j,$t,$t,$d,1)\n" +
+             "ON CONFLICT(song_id) DO UPDATE SET updated_at=$t, deleted=$d, dirty=1,\n" +
+             "  added_at=CASE WHEN $d=0 THEN $t ELSE added_at END",
+             ("$id", id), ("$j", Resolver?.Invoke(id) is { } s ? JsonSerializer.Serialize(s) : ""), ("$t", at.ToString("o")), ("$d", fav ? 0 : 1));
+
     public void AddHistory(Song s)
     {
         Exec("INSERT INTO history(song_id,song_json,played_at,uid,updated_at,dirty) VALUES($id,$j,$t,$u,$t,1)",
