@@ -26,7 +26,7 @@ public sealed partial class MiniWindow : Window
         Root.RequestedTheme = theme;
         AppWindow.SetPresenter(AppWindowPresenterKind.CompactOverlay);
         AppWindow.Resize(new Windows.Graphics.SizeInt32(440, 200));
-        Seek.AddHandler(PointerReleasedEvent, new PointerEventHandler((_, _) => ViewModel.Seek(Seek.Value)), true);
+        Seek.AddHandler(Microsoft.UI.Xaml.UIElement.PointerReleasedEvent, new PointerEventHandler((_, _) => ViewModel.Seek(Seek.Value)), true);
     }
 
     private void Root_DoubleTapped(object sender, DoubleTappedRoutedEventArgs e) => ReturnRequested?.Invoke(this, EventArgs.Empty);

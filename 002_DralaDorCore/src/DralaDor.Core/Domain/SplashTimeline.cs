@@ -4,6 +4,9 @@ namespace DralaDor.Core;
 public static class SplashTimeline
 {
     public const double Total = 1.1;   // 整体播放时长（秒）
+    /// <summary>画布尺寸：Logo 在左，中心 (194,194)；字形在右，竖直居中。</summary>
+    public const double Width = 960;
+    public const double Height = 388;
 
     /// <summary>1D cubic-bezier(x1,y1,x2,y2) 在时间 p∈[0,1] 上的值（CSS 缓动同款，可越界出 1）。</summary>
     public static double Bezier(double x1, double y1, double x2, double y2, double p)

@@ -19,7 +19,7 @@ public sealed partial class SettingsPage : Page
         var ceo = App.Services.GetRequiredService<Services.CeoService>();
         _ceoServerInit = true;
         CeoServerChoice.SelectedIndex = ceo.ServerIsManual
-            ? (ceo.Server == CeoServer.Domestic ? 1 : 2)
+            ? (ceo.Server == CeoServer.Cn ? 1 : 2)
             : 0;
         _ceoServerInit = false;
         UpdateCeoServerStatus();
@@ -28,7 +28,7 @@ public sealed partial class SettingsPage : Page
     void UpdateCeoServerStatus()
     {
         var ceo = App.Services.GetRequiredService<Services.CeoService>();
-        CeoServerStatus.Text = $"当前使用：{(ceo.Server == CeoServer.Domestic ? "cn-server.example（中国大陆）" : "global-server.example（海外）")}。网络不通时会自动改用另一台服务器重试一次。";
+        CeoServerStatus.Text = $"当前使用：{(ceo.Server == CeoServer.Cn ? "cn-server.example（中国大陆）" : "global-server.example（海外）")}。网络不通时会自动改用另一台服务器重试一次。";
     }
 
     void CeoServer_Changed(object sender, SelectionChangedEventArgs e)
@@ -38,8 +38,8 @@ public sealed partial class SettingsPage : Page
         switch (CeoServerChoice.SelectedIndex)
         {
             case 0: ceo.ResetServer(); break;
-            case 1: ceo.SetServer(CeoServer.Domestic); break;
-            case 2: ceo.SetServer(CeoServer.Overseas); break;
+            case 1: ceo.SetServer(CeoServer.Cn); break;
+            case 2: ceo.SetServer(CeoServer.Gl); break;
         }
         UpdateCeoServerStatus();
     }

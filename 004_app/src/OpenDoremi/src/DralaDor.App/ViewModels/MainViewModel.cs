@@ -114,9 +114,9 @@ public partial class MainViewModel : ObservableObject
         _player.BufferingChanged += (_, buffering) => _dq.TryEnqueue(() => IsBuffering = buffering);
         if (_player is Playback.MediaPlayerService mp)
             mp.FirstAudio += (_, r) => _dq.TryEnqueue(() => {
-                LastTtfa = $"首播耗时 {r.ttfa.TotalMilliseconds:F0} ms（{r.path}）";
+                LastTtfa = $"首播耗时 {r.ttfa.TotalMilliseconds:F0} ms（{r.source}）";
                 try { System.IO.File.AppendAllText(System.IO.Path.Combine(_storage.DataDir, "ttfa.log"),
-                    $"{DateTimeOffset.Now:o}\t{(App.Legacy ? "legacy" : "new")}\t{r.path}\t{r.ttfa.TotalMilliseconds:F0}\t{r.id}\n"); } catch { }
+                    $"{DateTimeOffset.Now:o}\t{(App.Legacy ? "legacy" : "new")}\t{r.source}\t{r.ttfa.TotalMilliseconds:F0}\t{r.songId}\n"); } catch { }
                 var nxt = PeekNext(); if (nxt != null) _player.Prefetch(nxt); });
         _player.PositionChanged += (_, p) => _dq.TryEnqueue(() => OnPosition(p));
         _player.MediaEnded += (_, _) => _dq.TryEnqueue(() => { if (_queue.MoveNext(false) != null) StartCurrent(); });
