@@ -1,6 +1,7 @@
 // 替身服务器（stand-in），不是程序真正的服务器：代替曲库、歌词、音频与版本清单服务器，供本机调试。
 // 曲目来自 songs.json；音频（几秒正弦音的 WAV）和安装包由本程序当场生成；所有地址指回应答的这台服务器；不落盘。
-// 启动：dotnet run --project stubs/DralaDor.Stubs -- --urls http://127.0.0.1:5080
+// 它还代替 CEO 服务（Ceo.cs）与账号同步服务（Account.cs）。
+// 启动：dotnet run --project stubs/DralaDor.Stubs -- --urls http://127.0.0.1:5080 --admin-token=<令牌>
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -50,6 +51,12 @@ app.MapGet("/api/v1/app-version.json", (HttpRequest r) => new JsonObject
     },
 });
 app.MapGet("/api/v1/download/OpenDoremi-Setup-0.2.0-x64.exe", () => Results.File(installer, "application/octet-stream"));
+
+// ---- CEO 留言与点歌、账号与同步 ----
+var adminToken = app.Configuration["admin-token"] ?? Convert.ToHexStringLower(RandomNumberGenerator.GetBytes(16));
+Console.WriteLine("CEO 管理员令牌：" + adminToken);
+app.MapCeo(adminToken);
+app.MapAccount();
 
 app.Run();
 

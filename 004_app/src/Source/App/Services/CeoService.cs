@@ -29,7 +29,8 @@ public sealed class CeoService
     public CeoService(HttpClient http, StorageOptions storage)
     {
         ServerSetting = new CeoServerSetting(storage.DataDir);
-        Client = new CeoClient(http, DefaultServer());
+        var lines = CeoOptions.Load();
+        Client = new CeoClient(http, DefaultServer(), lines.CnBase, lines.GlBase);
         Token = new AdminTokenStore(storage.DataDir, new DpapiProtector());
         Requests = new SongRequestStore(storage.DataDir);
     }

@@ -7,3 +7,12 @@ public sealed class AccountOptions
 
     public static AccountOptions Load() => AppSettings.Section<AccountOptions>("Account");
 }
+
+/// <summary>CEO 两条线路的地址（appsettings.json Ceo 节）；未设置时用 CeoClient 内置地址。</summary>
+public sealed class CeoOptions
+{
+    public string? CnBase { get; set; }
+    public string? GlBase { get; set; }
+
+    public static CeoOptions Load() => AppSettings.Section<CeoOptions>("Ceo");
+}
