@@ -39,6 +39,7 @@ app.MapGet("/api/v1/audio/{id}.mp3", (string id) => Song(id) is { } s
 
 // ---- 版本清单：比 0.1.0 新的 0.2.0，大小与 SHA-256 按本服务器给出的安装包字节算 ----
 var installer = Encoding.UTF8.GetBytes("MZ DralaDor stand-in installer 0.2.0 (placeholder, not runnable)\n" + new string('.', 4096));
+var installerSha = Convert.ToHexStringLower(SHA256.HashData(installer));
 app.MapGet("/api/v1/app-version.json", (HttpRequest r) => new JsonObject
 {
     ["windows"] = new JsonObject
@@ -46,7 +47,7 @@ app.MapGet("/api/v1/app-version.json", (HttpRequest r) => new JsonObject
         ["version"] = "0.2.0",
         ["download_url"] = $"{Api(r)}/download/OpenDoremi-Setup-0.2.0-x64.exe",
         ["size"] = installer.Length,
-        ["sha256"] = Convert.ToHexStringLower(SHA256.HashData(installer)),
+        ["sha256"] = installerSha,
         ["notes"] = "替身服务器发布的测试版本",
     },
 });
