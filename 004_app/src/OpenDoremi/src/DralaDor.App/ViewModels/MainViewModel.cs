@@ -101,6 +101,7 @@ public partial class MainViewModel : ObservableObject
         _dq = DispatcherQueue.GetForCurrentThread();
         _state = PlayerState.Load(storage.StatePath);
         Volume = _state.Volume * 100; Shuffle = _state.Shuffle; Repeat = _state.Repeat; Theme = _state.Theme;
+        _player.Volume = Volume / 100;
         DeskLyricsOn = _state.DeskLyrics; DeskLyricsLocked = _state.DeskLyricsLocked;
         DeskLyricsFontSize = _state.DeskLyricsFontSize;
         DeskLyricsColorIndex = Math.Max(0, Array.IndexOf(DeskColors, _state.DeskLyricsColor));
@@ -149,8 +150,8 @@ public partial class MainViewModel : ObservableObject
 
     partial void OnRepeatChanged(RepeatMode value)
     {
-        RefreshTransport();
         _queue.Repeat = value;
+        RefreshTransport();
         (RepeatGlyph, RepeatTip) = value switch
         {
             RepeatMode.Off => ("\uE8AB", "顺序播放"),
