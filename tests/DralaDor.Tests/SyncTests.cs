@@ -3,6 +3,7 @@ using DralaDor.App.Services;
 using DralaDor.Core;
 using DralaDor.Core.Library;
 using DralaDor.Core.Models;
+using Microsoft.Data.Sqlite;
 
 namespace DralaDor.Tests;
 
@@ -173,5 +174,35 @@ public class SyncTests
         Assert.True(Assert.Single(s.LocalFavorites(false)).Deleted);
         s.ApplyRemoteFavorite(new FavoriteChange("f", DateTimeOffset.UtcNow.AddDays(-1), false));   // 较旧的远端改动不生效
         Assert.False(s.IsFavorite("f"));
+    }
+
+    [Fact]
+    public void The_old_library_moves_with_its_write_ahead_log_and_stays_when_the_new_one_exists()
+    {
+        if (!OperatingSystem.IsLinux()) return;   // 旧目录（LocalApplicationData）只在 Linux 上能经 XDG_DATA_HOME 指到临时目录
+        using var local = new TempDir();
+        using var dir = new TempDir();
+        var oldDir = Path.Combine(local.Path, "DralaDor");
+        using (var src = new TempDir())
+        {
+            var s = Store(src);
+            using var wal = new SqliteConnection($"Data Source={Path.Combine(src.Path, "library.db")};Pooling=False");
+            wal.Open();
+            using (var cmd = wal.CreateCommand()) { cmd.CommandText = "PRAGMA journal_mode=WAL"; cmd.ExecuteNonQuery(); }
+            s.SetFavorite(Song("1"), true);   // 连接未关，改动只在 -wal 里
+            Directory.CreateDirectory(oldDir);
+            foreach (var f in Directory.GetFiles(src.Path, "library.db*")) File.Copy(f, Path.Combine(oldDir, Path.GetFileName(f)));
+        }
+        var xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", local.Path);
+        try
+        {
+            Assert.True(Store(dir).IsFavorite("1"));
+            Directory.CreateDirectory(oldDir);
+            File.WriteAllText(Path.Combine(oldDir, "library.db"), "");
+            Assert.Null(Store(dir).MigrationNote);
+            Assert.True(File.Exists(Path.Combine(oldDir, "library.db")));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg); }
     }
 }

@@ -25,12 +25,13 @@ public sealed class LibraryStore : Api.Account.ILocalSyncStore
         var oldDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                                   "DralaDor");
         var oldDb = Path.Combine(oldDir, "library.db");
-        if (File.Exists(oldDb) &&
+        if (File.Exists(oldDb) && !File.Exists(dbPath) &&
             !string.Equals(Path.GetFullPath(oldDb), Path.GetFullPath(dbPath), StringComparison.OrdinalIgnoreCase))
         {
             try
             {
-                if (!File.Exists(dbPath)) File.Copy(oldDb, dbPath);
+                foreach (var f in Directory.GetFiles(oldDir, "library.db*"))
+                    File.Copy(f, Path.Combine(storage.DataDir, Path.GetFileName(f)));
                 foreach (var f in Directory.GetFiles(oldDir, "library.db*"))
                     File.Delete(f);
                 if (!Directory.EnumerateFileSystemEntries(oldDir).Any())
