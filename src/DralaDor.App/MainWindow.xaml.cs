@@ -354,8 +354,7 @@ public sealed partial class MainWindow : Window
         foreach (var pl in ViewModel.Playlists)
         {
             var item = new MenuFlyoutItem { Text = $"{pl.Name}（{pl.Count}）" };
-            var target = pl;
-            item.Click += (_, _) => ViewModel.AddCurrentToPlaylist(target);
+            item.Click += (_, _) => ViewModel.AddCurrentToPlaylist(pl);
             menu.Items.Add(item);
         }
         if (menu.Items.Count == 0)

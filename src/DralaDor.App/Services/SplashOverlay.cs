@@ -25,7 +25,7 @@ public sealed class SplashOverlay : Grid
 {
     // websiteのheros.tsと同じ間隔
     private static readonly double[] Onsets = { 0, 0.12, 0.24, 0.36 };
-    public const double Total = 1.1;
+    public const double Total = SplashTimeline.Total;
     private const double FadeOutFrom = 0.98; // これを過ぎたら透明へフェード
 
     private readonly Image _logo;
@@ -79,10 +79,9 @@ public sealed class SplashOverlay : Grid
         // 「う」の文字を直接描くのではなく、焼き込んだPath幾何を短い間隔で
         // ずらして置く。Pathにした字形はフォントに依存しない
         // (全端末で同じ「う」・ブランドマーク。TSのWORD_PATHSと同じ幾何 ADR 0040/0042)
-        var glyphPath = glyphJsonPath;
         try
         {
-            using var doc = JsonDocument.Parse(File.ReadAllText(glyphPath));
+            using var doc = JsonDocument.Parse(File.ReadAllText(glyphJsonPath));
             var words = doc.RootElement.GetProperty("words").EnumerateArray()
                 .Select(w => w.GetString()!).ToList();
             var paths = doc.RootElement.GetProperty("d").EnumerateArray()

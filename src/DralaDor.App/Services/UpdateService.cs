@@ -52,9 +52,9 @@ public sealed class UpdateService
             if (!_opts.CheckOnStartup && !forceNow) return;
             await Task.Delay(TimeSpan.FromSeconds(forceNow ? 3 : 8));
             // 节流：启动自动检查受限，手动不受限
-            var last = _store.GetMeta("update_last_check_utc");
+            var last = _store.GetMeta(UpdateThrottle.MetaKey);
             if (!forceNow && !UpdateThrottle.ShouldCheck(last, DateTimeOffset.UtcNow)) return;
-            _store.SetMeta("update_last_check_utc", UpdateThrottle.Format(DateTimeOffset.UtcNow));
+            _store.SetMeta(UpdateThrottle.MetaKey, UpdateThrottle.Format(DateTimeOffset.UtcNow));
 
             var info = await Task.Run(() => _client.GetManifestAsync());
             if (!info.IsUpdateFor(CurrentVersion)) return;
@@ -70,7 +70,7 @@ public sealed class UpdateService
         try
         {
             var info = await Task.Run(() => _client.GetManifestAsync());
-            _store.SetMeta("update_last_check_utc", UpdateThrottle.Format(DateTimeOffset.UtcNow));
+            _store.SetMeta(UpdateThrottle.MetaKey, UpdateThrottle.Format(DateTimeOffset.UtcNow));
             if (!info.IsUpdateFor(CurrentVersion)) return $"已是最新版本（{CurrentVersion}）";
             await ShowUpdateDialogAsync(root, info);
             return $"发现新版本 {info.LatestVersion}";

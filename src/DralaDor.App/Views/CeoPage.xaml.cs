@@ -56,7 +56,7 @@ public sealed partial class CeoPage : Page
     }
 
     private void MessageBox_TextChanged(object s, TextChangedEventArgs e) =>
-        MessageCount.Text = $"{CeoClient.Length(MessageBox.Text)}/{2000}";
+        MessageCount.Text = $"{CeoClient.Length(MessageBox.Text)}/{CeoClient.MaxMessage}";
 
     private async void Send_Click(object s, RoutedEventArgs e)
     {
