@@ -32,7 +32,7 @@ public static class LyricsParser
             var tags = Tag.Matches(ln);
             if (tags.Count == 0) continue;                        // 跳过元数据行 [ar:xxx]
             var text = Tag.Replace(ln, "").Trim();
-            foreach (System.Text.RegularExpressions.Match tm in tags)
+            foreach (Match tm in tags)
             {
                 var sec = double.Parse(tm.Groups[2].Value.Replace(':', '.'), CultureInfo.InvariantCulture);
                 result.Add(new LyricLine(int.Parse(tm.Groups[1].Value) * 60 + sec, text));

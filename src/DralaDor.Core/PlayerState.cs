@@ -25,7 +25,7 @@ public sealed class PlayerState
     /// <summary>读取状态文件；不存在或损坏时返回默认状态。</summary>
     public static PlayerState Load(string path)
     {
-        try { if (File.Exists(path)) return System.Text.Json.JsonSerializer.Deserialize<PlayerState>(File.ReadAllText(path)) ?? new PlayerState(); }
+        try { if (File.Exists(path)) return JsonSerializer.Deserialize<PlayerState>(File.ReadAllText(path)) ?? new PlayerState(); }
         catch { /* 文件损坏 → 使用默认 */ }
         return new PlayerState();
     }
@@ -36,7 +36,7 @@ public sealed class PlayerState
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         var tmp = path + ".tmp";
-        File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(this, Opts));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(this, Opts));
         File.Move(tmp, path, true);
     }
 

@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace DralaDor.Api.Update;
 
 /// <summary>
@@ -53,13 +55,13 @@ public static class UpdateManifestParser
 
     public static UpdateInfo Parse(string json, Uri? baseUri = null)
     {
-        System.Text.Json.JsonDocument doc;
-        try { doc = System.Text.Json.JsonDocument.Parse(json, new System.Text.Json.JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = System.Text.Json.JsonCommentHandling.Skip }); }
-        catch (System.Text.Json.JsonException e) { throw new UpdateException("版本信息格式错误", e); }
+        JsonDocument doc;
+        try { doc = JsonDocument.Parse(json, new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip }); }
+        catch (JsonException e) { throw new UpdateException("版本信息格式错误", e); }
         using (doc)
         {
             var root = doc.RootElement;
-            if (root.ValueKind != System.Text.Json.JsonValueKind.Object) throw new UpdateException("版本信息格式错误", null);
+            if (root.ValueKind != JsonValueKind.Object) throw new UpdateException("版本信息格式错误", null);
             var platform = FindPlatform(root) ?? root;
 
             // 版本：先读平台区再读根的 version_name/latest_version，无效时由 version_code 反算
@@ -87,15 +89,15 @@ public static class UpdateManifestParser
                 sha = sha.Trim();
                 if (sha.StartsWith("sha256:", StringComparison.OrdinalIgnoreCase)) sha = sha[7..];
                 sha = sha.ToLowerInvariant();
-                if (sha.Length != 64 || !sha.All(System.Uri.IsHexDigit)) sha = null;
+                if (sha.Length != 64 || !sha.All(Uri.IsHexDigit)) sha = null;
             }
 
             return new UpdateInfo
             {
                 LatestVersion = ver.Trim(),
                 VersionCode = code,
-                MinSupportedCode = Get(platform, "minsupportedversion") is { } mv && mv.ValueKind == System.Text.Json.JsonValueKind.Number && mv.TryGetInt64(out var mc) ? mc : null,
-                MinSupportedVersion = NullIfBlank((Get(platform, "minsupportedversion") is { } mv2 && mv2.ValueKind == System.Text.Json.JsonValueKind.String ? mv2.GetString() : null)
+                MinSupportedCode = Get(platform, "minsupportedversion") is { } mv && mv.ValueKind == JsonValueKind.Number && mv.TryGetInt64(out var mc) ? mc : null,
+                MinSupportedVersion = NullIfBlank((Get(platform, "minsupportedversion") is { } mv2 && mv2.ValueKind == JsonValueKind.String ? mv2.GetString() : null)
                     ?? Str(platform, "minsupportedversionname", "minversion", "minimumversion", "minimumsupportedversion")
                     ?? Str(root, "minsupportedversion", "minversion", "minimumversion")),
                 DownloadUrl = parsed,
@@ -112,62 +114,62 @@ public static class UpdateManifestParser
     private static string Norm(string k) => k.Replace("_", "").Replace("-", "").ToLowerInvariant();
 
     /// <summary>键名无关的读取：接受任意站的 snake_case / camelCase / 大小写变体，按归一键匹配。</summary>
-    private static System.Text.Json.JsonElement? Get(System.Text.Json.JsonElement o, params string[] keys)
+    private static JsonElement? Get(JsonElement o, params string[] keys)
     {
-        if (o.ValueKind != System.Text.Json.JsonValueKind.Object) return null;
+        if (o.ValueKind != JsonValueKind.Object) return null;
         foreach (var k in keys)
             foreach (var p in o.EnumerateObject())
-                if (Norm(p.Name) == k && p.Value.ValueKind != System.Text.Json.JsonValueKind.Null) return p.Value;
+                if (Norm(p.Name) == k && p.Value.ValueKind != JsonValueKind.Null) return p.Value;
         return null;
     }
 
     /// <summary>定位平台区：平台键在根区各站写法不一，再套一层 platforms 桶亦可。只认当前平台（Windows），Mac/Linux/Android 写在各自平台键里，本端忽略。</summary>
-    private static System.Text.Json.JsonElement? FindPlatform(System.Text.Json.JsonElement root)
+    private static JsonElement? FindPlatform(JsonElement root)
     {
-        if (Get(root, PlatformKeys) is { ValueKind: System.Text.Json.JsonValueKind.Object } direct) return direct;
-        if (Get(root, "platforms") is { ValueKind: System.Text.Json.JsonValueKind.Object } bucket
-            && Get(bucket, PlatformKeys) is { ValueKind: System.Text.Json.JsonValueKind.Object } nested) return nested;
+        if (Get(root, PlatformKeys) is { ValueKind: JsonValueKind.Object } direct) return direct;
+        if (Get(root, "platforms") is { ValueKind: JsonValueKind.Object } bucket
+            && Get(bucket, PlatformKeys) is { ValueKind: JsonValueKind.Object } nested) return nested;
         return null;
     }
 
-    private static string? Str(System.Text.Json.JsonElement o, params string[] keys)
+    private static string? Str(JsonElement o, params string[] keys)
         => Get(o, keys) is { } v ? v.ValueKind switch
         {
-            System.Text.Json.JsonValueKind.String => v.GetString(),
-            System.Text.Json.JsonValueKind.Number => v.GetRawText(),
+            JsonValueKind.String => v.GetString(),
+            JsonValueKind.Number => v.GetRawText(),
             _ => null,
         } : null;
 
-    private static long? Num(System.Text.Json.JsonElement o, params string[] keys)
+    private static long? Num(JsonElement o, params string[] keys)
         => Get(o, keys) is { } v ? v.ValueKind switch
         {
-            System.Text.Json.JsonValueKind.String when long.TryParse(v.GetString(), out var s) && s > 0 => s,
-            System.Text.Json.JsonValueKind.Number when v.TryGetInt64(out var n) && n > 0 => n,
+            JsonValueKind.String when long.TryParse(v.GetString(), out var s) && s > 0 => s,
+            JsonValueKind.Number when v.TryGetInt64(out var n) && n > 0 => n,
             _ => (long?)null,
         } : null;
 
-    private static bool? Bool(System.Text.Json.JsonElement o, params string[] keys)
+    private static bool? Bool(JsonElement o, params string[] keys)
         => Get(o, keys) is { } v ? v.ValueKind switch
         {
-            System.Text.Json.JsonValueKind.True => true,
-            System.Text.Json.JsonValueKind.False => false,
-            System.Text.Json.JsonValueKind.String => bool.TryParse(v.GetString(), out var b) ? b : (bool?)null,
+            JsonValueKind.True => true,
+            JsonValueKind.False => false,
+            JsonValueKind.String => bool.TryParse(v.GetString(), out var b) ? b : (bool?)null,
             _ => (bool?)null,
         } : null;
 
     /// <summary>字符串 / 字符串数组 / i18n 对象（zh/en）。</summary>
-    private static string? Notes(System.Text.Json.JsonElement o)
+    private static string? Notes(JsonElement o)
     {
         if (Get(o, "notes", "releasenotes", "changelog", "description") is not { } v) return null;
         switch (v.ValueKind)
         {
-            case System.Text.Json.JsonValueKind.String: return v.GetString();
-            case System.Text.Json.JsonValueKind.Array:
-                return string.Join("\n", v.EnumerateArray().Where(x => x.ValueKind == System.Text.Json.JsonValueKind.String).Select(x => "• " + x.GetString()));
-            case System.Text.Json.JsonValueKind.Object:
+            case JsonValueKind.String: return v.GetString();
+            case JsonValueKind.Array:
+                return string.Join("\n", v.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => "• " + x.GetString()));
+            case JsonValueKind.Object:
                 foreach (var key in new[] { "zh", "zhcn", "zhhans", "cn", "en", "default" })
-                    if (Get(v, key) is { ValueKind: System.Text.Json.JsonValueKind.String } s) return s.GetString();
-                if (v.EnumerateObject().Select(p => p.Value).FirstOrDefault(x => x.ValueKind == System.Text.Json.JsonValueKind.String) is { ValueKind: System.Text.Json.JsonValueKind.String } f) return f.GetString();
+                    if (Get(v, key) is { ValueKind: JsonValueKind.String } s) return s.GetString();
+                if (v.EnumerateObject().Select(p => p.Value).FirstOrDefault(x => x.ValueKind == JsonValueKind.String) is { ValueKind: JsonValueKind.String } f) return f.GetString();
                 return null;
             default: return null;
         }
