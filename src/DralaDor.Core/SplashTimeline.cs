@@ -19,7 +19,7 @@ public static class SplashTimeline
     }
 
     /// <summary>Logo 静态：返回值恒定，不随 t 变化。</summary>
-    public static (double Scale, double OffsetX) Logo(double t) => (1.0, 1.0);
+    public static (double Opacity, double Scale) Logo(double t) => (1.0, 1.0);
 
     /// <summary>单词进度：t 过 onset 后 0.18 秒内由 cubic-bezier(.34,1.8,.64,1) 推进，进度裁剪到 [0,1]；OffsetY 从 -40 过冲后归 0（从上方滑入）。</summary>
     public static (double Progress, double OffsetY) Word(double t, double onset)

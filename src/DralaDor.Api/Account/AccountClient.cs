@@ -165,7 +165,7 @@ public sealed class AccountClient
 {
     public const string DefaultBaseUrl = "https://media-service.example/api/v1";
 
-    private static readonly JsonSerializerOptions J = AccountJson.Options;
+    private static readonly JsonSerializerOptions Json = AccountJson.Options;
 
     private readonly HttpClient _http;
     private readonly Uri _base;
@@ -198,11 +198,11 @@ public sealed class AccountClient
 
     private async Task<AuthResult> AuthAsync(string path, object body, CancellationToken ct, bool idempotent = false)
     {
-        using var req = new HttpRequestMessage(HttpMethod.Post, new Uri(_base, path)) { Content = JsonContent.Create(body, options: J) };
+        using var req = new HttpRequestMessage(HttpMethod.Post, new Uri(_base, path)) { Content = JsonContent.Create(body, options: Json) };
         if (idempotent) req.Headers.Add("Idempotency-Key", Guid.NewGuid().ToString());
         using var resp = await _http.SendAsync(req, ct).ConfigureAwait(false);
         await EnsureOk(resp, ct).ConfigureAwait(false);
-        var r = await resp.Content.ReadFromJsonAsync<AuthResult>(J, ct).ConfigureAwait(false)!;
+        var r = await resp.Content.ReadFromJsonAsync<AuthResult>(Json, ct).ConfigureAwait(false)!;
         _tokens.Save(new TokenSet
         {
             AccessToken = r.AccessToken, RefreshToken = r.RefreshToken, SessionId = r.SessionId,
@@ -253,7 +253,7 @@ public sealed class AccountClient
     public async Task<(bool Ok, ResumeState? Server)> PutResumeAsync(ResumeState state, CancellationToken ct = default)
     {
         using var resp = await SendAsync(HttpMethod.Put, "sync/resume", state, ct, allowStatus: System.Net.HttpStatusCode.Conflict).ConfigureAwait(false);
-        var server = await resp.Content.ReadFromJsonAsync<ResumeState>(J, ct).ConfigureAwait(false)!;
+        var server = await resp.Content.ReadFromJsonAsync<ResumeState>(Json, ct).ConfigureAwait(false)!;
         return (resp.StatusCode != System.Net.HttpStatusCode.Conflict, server);
     }
 
@@ -265,13 +265,13 @@ public sealed class AccountClient
     private async Task<T> GetJson<T>(string path, CancellationToken ct)
     {
         using var resp = await SendAsync(HttpMethod.Get, path, null, ct).ConfigureAwait(false);
-        return (await resp.Content.ReadFromJsonAsync<T>(J, ct).ConfigureAwait(false))!;
+        return (await resp.Content.ReadFromJsonAsync<T>(Json, ct).ConfigureAwait(false))!;
     }
 
     private async Task<T> PostJson<T>(string path, object body, string? idem, CancellationToken ct)
     {
         using var resp = await SendAsync(HttpMethod.Post, path, body, ct, idem).ConfigureAwait(false);
-        return (await resp.Content.ReadFromJsonAsync<T>(J, ct).ConfigureAwait(false))!;
+        return (await resp.Content.ReadFromJsonAsync<T>(Json, ct).ConfigureAwait(false))!;
     }
 
     /// <summary>One authenticated request. Proactive refresh inside 30s of expiry; one automatic
@@ -286,7 +286,7 @@ public sealed class AccountClient
                 tokens = await RefreshAsync(tokens, ct).ConfigureAwait(false);
 
             using var req = new HttpRequestMessage(method, new Uri(_base, path));
-            if (body != null) req.Content = JsonContent.Create(body, body.GetType(), options: J);
+            if (body != null) req.Content = JsonContent.Create(body, body.GetType(), options: Json);
             if (idem != null) req.Headers.Add("Idempotency-Key", idem);
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
 
@@ -318,14 +318,14 @@ public sealed class AccountClient
             var current = _tokens.Load() ?? throw new ApiException(401, "TOKEN_MISSING", "signed out", null);
             if (current.RefreshToken != stale.RefreshToken) return current; // another caller already rotated
 
-            using var resp = await _http.PostAsJsonAsync(new Uri(_base, "auth/refresh"), new { refreshToken = current.RefreshToken }, J, ct).ConfigureAwait(false);
+            using var resp = await _http.PostAsJsonAsync(new Uri(_base, "auth/refresh"), new { refreshToken = current.RefreshToken }, Json, ct).ConfigureAwait(false);
             if (!resp.IsSuccessStatusCode)
             {
                 var err = await ReadError(resp, ct).ConfigureAwait(false);
                 if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized) ForceSignOut(err.Code);
                 throw err;
             }
-            var pair = await resp.Content.ReadFromJsonAsync<TokenPair>(J, ct).ConfigureAwait(false)!;
+            var pair = await resp.Content.ReadFromJsonAsync<TokenPair>(Json, ct).ConfigureAwait(false)!;
             current.AccessToken = pair.AccessToken;
             current.RefreshToken = pair.RefreshToken;
             current.AccessExpiresAt = _now().AddSeconds(pair.ExpiresIn);

@@ -37,12 +37,12 @@ public sealed class DpapiProtector : ISecretProtector
 public sealed class AdminTokenStore
 {
     private readonly string _path;
-    private readonly ISecretProtector _p;
+    private readonly ISecretProtector _protector;
 
     public AdminTokenStore(string dataDir, ISecretProtector protector)
     {
         _path = Path.Combine(dataDir, "ceo_admin_token.bin");
-        _p = protector;
+        _protector = protector;
     }
 
     public string FilePath => _path;
@@ -55,7 +55,7 @@ public sealed class AdminTokenStore
         try
         {
             if (!File.Exists(_path)) return null;
-            var v = Encoding.UTF8.GetString(_p.Unprotect(File.ReadAllBytes(_path))).Trim();
+            var v = Encoding.UTF8.GetString(_protector.Unprotect(File.ReadAllBytes(_path))).Trim();
             return v.Length == 0 ? null : v;
         }
         catch
@@ -78,7 +78,7 @@ public sealed class AdminTokenStore
 
         Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
         var tmp = _path + ".tmp";
-        File.WriteAllBytes(tmp, _p.Protect(Encoding.UTF8.GetBytes(token)));
+        File.WriteAllBytes(tmp, _protector.Protect(Encoding.UTF8.GetBytes(token)));
         File.Move(tmp, _path, overwrite: true);
     }
 

@@ -50,14 +50,14 @@ public sealed class SongRequestStatus
     /// </summary>
     public static SongRequestStatus FromJson(JsonElement el) => new()
     {
-        Id = S(el, "id") ?? "",
-        Status = S(el, "status") ?? "",
-        Note = S(el, "note"),
-        SongUrl = S(el, "songUrl","song_url"),
+        Id = Str(el, "id") ?? "",
+        Status = Str(el, "status") ?? "",
+        Note = Str(el, "note"),
+        SongUrl = Str(el, "songUrl","song_url"),
         CreateAt = Long(el, "createdAt","createAt"),
         UpdatedAt = Long(el, "updatedAt"),
     };
-    internal static string? S(JsonElement e, params string[] names)
+    internal static string? Str(JsonElement e, params string[] names)
     {
         foreach (var n in names)
             if (e.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String) return v.GetString();

@@ -11,7 +11,7 @@ namespace DralaDor.Core.Models;
 /// </summary>
 public static class MvParser
 {
-    static string N(string k) => k.Replace("_", "").Replace("-", "").ToLowerInvariant();
+    static string Norm(string k) => k.Replace("_", "").Replace("-", "").ToLowerInvariant();
 
     static JsonElement? Get(JsonElement o, params string[] keys)
     {
@@ -19,7 +19,7 @@ public static class MvParser
         {
             foreach (var p in o.EnumerateObject())
             {
-                if (N(p.Name) == k && p.Value.ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Null))
+                if (Norm(p.Name) == k && p.Value.ValueKind is not (JsonValueKind.Undefined or JsonValueKind.Null))
                     return p.Value;
             }
         }
