@@ -54,8 +54,8 @@ public static class MvQualityPolicy
         return 1080;
     }
 
-    /// <summary>把总清单码率映射为 (峰值带宽上限, 平均码率偏好, 初始码率)。</summary>
-    public static (uint peak, uint? avgHint, uint? initial) Bitrates(
+    /// <summary>把总清单码率映射为 (初始码率, 最低码率, 最高码率)。</summary>
+    public static (uint init, uint? min, uint? max) Bitrates(
         IReadOnlyList<uint> available, IReadOnlyList<MvVariant> variants, MvQuality q)
     {
         var tiers = available.Distinct().Order().ToList();
