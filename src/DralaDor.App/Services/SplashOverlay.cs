@@ -139,7 +139,7 @@ public sealed class SplashOverlay : Grid
         double t = _clock.Elapsed.TotalSeconds;
         if (_freezeAt is { } frozenAt)
         {
-            Render(Math.Min(t, frozenAt));          // 描き込んで止める描画
+            Render(Math.Min(t, frozenAt * Total));  // 描き込んで止める描画
             return;
         }
         Render(_reducedMotion ? Total : Math.Min(t, Total)); // Totalで止まり残る(ADR 0043)

@@ -79,8 +79,13 @@ public sealed class TrayIcon : IDisposable
         using var note = new Font("Segoe UI Symbol", 15, FontStyle.Bold, GraphicsUnit.Pixel);
         using var center = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
         g.DrawString("♪", note, Brushes.White, new RectangleF(0, 0, 32, 32), center);
-        return Icon.FromHandle(bmp.GetHicon());
+        var hIcon = bmp.GetHicon();
+        var icon = (Icon)Icon.FromHandle(hIcon).Clone(); // Cloneは自前のハンドルを持つので元は破棄する
+        DestroyIcon(hIcon);
+        return icon;
     }
+
+    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool DestroyIcon(IntPtr hIcon);
 
     public void Dispose()
     {

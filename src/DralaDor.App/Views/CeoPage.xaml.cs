@@ -31,10 +31,10 @@ public sealed partial class CeoPage : Page
         if (admin)
         {
             // 管理员进来就看消息，不必手点刷新
-            await RefreshThreadAsync();
             _poll = new DispatcherTimer { Interval = CeoThread.PollInterval };
             _poll.Tick += async (_, _) => await RefreshThreadAsync(quiet: true);
             _poll.Start();
+            await RefreshThreadAsync();
         }
 
         await RefreshRequestsAsync(quiet: true);
