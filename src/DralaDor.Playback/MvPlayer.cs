@@ -52,6 +52,7 @@ public sealed class MvPlayer : IDisposable
   /// <summary>Open MV. Prefers HLS at the user's quality; auto-falls back to MP4.</summary>
   public async Task OpenAsync(Song song, MvInfo mv, MvQuality quality, bool autoPlay = true)
   {
+    DropAms();
     _song = song; _mv = mv; _quality = quality; _usingMp4 = false; _stalls = 0;
     Log($"open quality={MvQualityPolicy.Format(quality)} hls={mv.HlsUrl} mp4={mv.Mp4Url}");
 
@@ -85,7 +86,7 @@ public sealed class MvPlayer : IDisposable
   private bool TryMp4(string? reason, bool autoPlay = true)
   {
     if (_usingMp4 || _mv.Mp4Url is not { } url || _disposed) return false;
-    _usingMp4 = true; _ams = null; CurrentLabel = "480p";
+    _usingMp4 = true; DropAms(); CurrentLabel = "480p";
     Log("fallback mp4 (" + reason + ")");
     SetItem(MediaSource.CreateFromUri(new Uri(url)));
     StatusChanged?.Invoke(this, reason is null ? "MP4 · 480p" : $"MP4 · 480p（{reason}，已切换）");
@@ -141,6 +142,15 @@ public sealed class MvPlayer : IDisposable
   private void OnDownloadFailed(AdaptiveMediaSource source, AdaptiveMediaSourceDownloadFailedEventArgs e)
   { Log($"download failed {e.ResourceType} {e.ResourceUri} {e.HttpResponseMessage?.StatusCode}"); }
 
+  // Detach the old adaptive source (its bitrate events must not touch the label/status), then free it.
+  private void DropAms()
+  {
+    if (_ams is null) return;
+    _ams.PlaybackBitrateChanged -= OnBitrateChanged;
+    _ams.DownloadFailed -= OnDownloadFailed;
+    Player.Source = null; _ams.Dispose(); _ams = null;
+  }
+
   private void OnStall()
   {
     var now = DateTime.UtcNow;
@@ -169,6 +179,7 @@ public sealed class MvPlayer : IDisposable
     if (_disposed) return;
     _disposed = true;
     try { Player.Pause(); Player.Source = null; } catch { }
+    DropAms();
     Player.Dispose();
     Log("closed");
   }
