@@ -21,14 +21,19 @@ sealed class FakeAccountServer : HttpMessageHandler
     public Dictionary<string, string> Reject = new(); // access token -> 401 error code
     public List<string> Calls { get; } = new();
     public List<int> Pushed { get; } = new();
+    public List<HttpResponseMessage> Answers { get; } = new();
 
     public AccountClient Client(Func<DateTimeOffset>? now = null)
         => new(new HttpClient(this), Base, new InMemoryTokenStore(), new ClientInfo("windows", "dev", "pc", "0.1.0"), now);
 
-    static HttpResponseMessage Ok(object body, HttpStatusCode code = HttpStatusCode.OK)
-        => new(code) { Content = JsonContent.Create(body, body.GetType(), options: J) };
+    HttpResponseMessage Ok(object body, HttpStatusCode code = HttpStatusCode.OK)
+    {
+        var answer = new HttpResponseMessage(code) { Content = JsonContent.Create(body, body.GetType(), options: J) };
+        lock (Answers) Answers.Add(answer);
+        return answer;
+    }
 
-    static HttpResponseMessage Error(HttpStatusCode code, string error)
+    HttpResponseMessage Error(HttpStatusCode code, string error)
         => Ok(new { error = new { code = error, message = error, request_id = "r1" } }, code);
 
     /// <summary>A new token pair; login reads the session and user as well, refresh ignores them.</summary>

@@ -134,6 +134,9 @@ public class SyncTests
         Assert.Equal(new[] { "GET me", "POST auth/refresh", "GET me" }, server.Calls.TakeLast(3));
         Assert.Equal("a3", api.Session!.AccessToken);
 
+        Assert.Null(await api.GetResumeAsync());   // 404：没有存过
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => server.Answers[^1].Content.ReadAsStringAsync());   // 失败的答复也已释放
+
         string? reason = null;
         api.SignedOut += (_, r) => reason = r;
         server.Reject["a3"] = "SESSION_REVOKED";

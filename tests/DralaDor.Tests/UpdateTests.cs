@@ -90,5 +90,12 @@ public class UpdateTests
         Assert.Empty(Directory.GetFiles(Path.Combine(dir.Path, "bad")));
         var noSha = UpdateManifestParser.Parse($$"""{"version":"0.2.0","url":"{{new Uri(installer)}}"}""");
         await Assert.ThrowsAsync<UpdateException>(() => client.DownloadAsync(noSha, dir.Path));
+
+        var notFound = FakeHandler.Json("{}", System.Net.HttpStatusCode.NotFound);
+        var web = new UpdateClient(new HttpClient(new FakeHandler(_ => notFound)), Region.China, new Uri(manifest));
+        var remote = UpdateManifestParser.Parse($$"""{"version":"0.2.0","url":"http://upd.test/a.exe","sha256":"{{sha}}"}""");
+        e = await Assert.ThrowsAsync<UpdateException>(() => web.DownloadAsync(remote, Path.Combine(dir.Path, "web")));
+        Assert.Contains("404", e.Message);
+        await Assert.ThrowsAsync<ObjectDisposedException>(() => notFound.Content.ReadAsStringAsync());   // 失败的答复也已释放
     }
 }

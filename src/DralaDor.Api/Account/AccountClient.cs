@@ -305,7 +305,8 @@ public sealed class AccountClient
                 throw err;
             }
             if (allowStatus != null && resp.StatusCode == allowStatus) return resp;
-            await EnsureOk(resp, ct).ConfigureAwait(false);
+            try { await EnsureOk(resp, ct).ConfigureAwait(false); }
+            catch { resp.Dispose(); throw; }
             return resp;
         }
     }

@@ -84,7 +84,7 @@ public sealed class AdminTokenStore
 
     public void Clear()
     {
-        try { File.Delete(_path); } catch { }
+        if (File.Exists(_path)) File.Delete(_path);
     }
 
     /// <summary>打码显示。</summary>

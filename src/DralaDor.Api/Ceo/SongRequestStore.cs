@@ -28,7 +28,8 @@ public sealed class SongRequestStore
     public SongRequestStore(string dataDir) =>
         _path = Path.Combine(dataDir, "song_requests.json");
 
-    public List<Entry> Load()
+    /// <summary>读不出时返回空表；strict 时只有内容损坏才如此，文件读不了（被占用、无权限）就抛出，免得拿空表覆盖旧记录。</summary>
+    public List<Entry> Load(bool strict = false)
     {
         lock (_lock)
         {
@@ -38,7 +39,7 @@ public sealed class SongRequestStore
                     ? []
                     : JsonSerializer.Deserialize<List<Entry>>(File.ReadAllText(_path)) ?? [];
             }
-            catch
+            catch (Exception ex) when (!strict || ex is JsonException)
             {
                 return [];
             }
@@ -57,7 +58,7 @@ public sealed class SongRequestStore
     {
         lock (_lock)
         {
-            var list = Load();
+            var list = Load(strict: true);
             list.RemoveAll(e => e.Id == s.Id);
             var e = new Entry
             {

@@ -93,10 +93,10 @@ public sealed class UpdateClient
         }
 
         var part = final + ".part";
+        HttpResponseMessage? resp = null;
         try
         {
             long? total = info.Size;
-            HttpResponseMessage? resp = null;
             Stream src;
             if (info.DownloadUrl.IsFile)
             {
@@ -149,6 +149,7 @@ public sealed class UpdateClient
         }
         finally
         {
+            resp?.Dispose();
             try { if (File.Exists(part)) File.Delete(part); } catch { /* part 清理失败无所谓 */ }
         }
     }

@@ -92,7 +92,7 @@ public sealed class CeoService
     public async Task<string?> SaveTokenAsync(string token)
     {
         token = (token ?? "").Trim();
-        if (token.Length == 0) { ClearToken(); return null; }
+        if (token.Length == 0) return ClearToken();
         try
         {
             if (!await Client.ValidateTokenAsync(token))
@@ -107,12 +107,14 @@ public sealed class CeoService
         return null;
     }
 
-    /// <summary>登出：清本地令牌，开新对话。</summary>
-    public void ClearToken()
+    /// <summary>登出：清本地令牌，开新对话。返回 null 成功，否则是要报给人的话。</summary>
+    public string? ClearToken()
     {
-        Token.Clear();
+        try { Token.Clear(); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return "清除失败：" + e.Message; }
         Thread = new CeoThread();                 // 旧线属于那把钥匙，带不上
         AdminChanged?.Invoke(this, EventArgs.Empty);
+        return null;
     }
 
     // ---- 对话 ----

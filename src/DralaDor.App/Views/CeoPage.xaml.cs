@@ -112,6 +112,10 @@ public sealed partial class CeoPage : Page
                 ? "今天点歌次数已用完（每 24 小时 5 次）"
                 : ex.Message, InfoBarSeverity.Error);
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Show(SongInfo, "点歌已提交，但本机记录没能保存：" + ex.Message, InfoBarSeverity.Warning);
+        }
         finally
         {
             SubmitButton.IsEnabled = true;

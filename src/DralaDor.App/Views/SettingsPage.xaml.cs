@@ -64,8 +64,8 @@ public sealed partial class SettingsPage : Page
 
     void CeoTokenClear_Click(object sender, RoutedEventArgs e)
     {
-        App.Services.GetRequiredService<Services.CeoService>().ClearToken();
-        UpdateCeoTokenStatus();
+        var err = App.Services.GetRequiredService<Services.CeoService>().ClearToken();
+        if (err != null) CeoTokenStatus.Text = err; else UpdateCeoTokenStatus();
     }
 
     void OnThemeChanged(object sender, SelectionChangedEventArgs e)
